@@ -18,7 +18,7 @@ namespace ReviveOthersFix;
 ///
 /// 这里只做显示；点选后交给 Plugin / ReviveLogic 去复活。
 /// </summary>
-internal static class ReviveMenu
+internal static partial class ReviveMenu
 {
     private const float PanelWidth = 400f;
     private const float PanelHeight = 430f;

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace ReviveOthersFix
 {
-    internal static class ReviveMenu
+    internal static partial class ReviveMenu
     {
         private const float Width = 360f;
         private const float Pad = 12f;
@@ -26,7 +26,7 @@ namespace ReviveOthersFix
         private static GUIStyle _detail;
         private static GUIStyle _hint;
 
-        internal static void Draw(List<Character> targets, ref Vector2 scroll)
+        internal static void DrawPaged(List<Character> targets, ref Vector2 scroll)
         {
             EnsureStyles();
 
@@ -137,7 +137,7 @@ namespace ReviveOthersFix
             return false;
         }
 
-        internal static void DrawHint(string text, bool isError)
+        internal static void DrawCenteredHint(string text, bool isError)
         {
             EnsureStyles();
 
