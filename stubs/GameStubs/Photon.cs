@@ -3,7 +3,6 @@
  * this one process, so an RPC is delivered here at once: it calls the method of that name on the
  * components of the view's GameObject with the RPC's arguments.
  */
-using System.Reflection;
 using UnityEngine;
 
 namespace Photon.Pun
@@ -37,11 +36,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             foreach (var component in gameObject.components.ToArray())
-            {
-                component.GetType()
-                    .GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                    ?.Invoke(component, BindingFlags.DoNotWrapExceptions, null, parameters, null);
-            }
+                Engine.Call(component, methodName, parameters);
         }
     }
 }

@@ -227,12 +227,12 @@ namespace UnityEngine
                         yield return behaviour;
         }
 
-        internal static void Call(Component component, string method)
+        /// <summary>Calls the component's method of that name, if it has one, with args.</summary>
+        internal static void Call(Component component, string method, params object[] args)
         {
             component.GetType()
-                .GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
-                    Type.EmptyTypes)
-                ?.Invoke(component, BindingFlags.DoNotWrapExceptions, null, null, null);
+                .GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                ?.Invoke(component, BindingFlags.DoNotWrapExceptions, null, args, null);
         }
     }
 }
