@@ -26,6 +26,11 @@ namespace ReviveOthersFix
         private static GUIStyle _detail;
         private static GUIStyle _hint;
 
+        private static Texture2D _bg;
+        private static Texture2D _border;
+        private static Texture2D _rowBg;
+        private static Texture2D _allBg;
+
         internal static void DrawPaged(List<Character> targets, ref Vector2 scroll)
         {
             EnsureStyles();
@@ -34,10 +39,10 @@ namespace ReviveOthersFix
             int visible = Mathf.Min(count, MaxVisibleRows);
             float listH = visible * RowHeight;
 
-            // Sums top and bottom padding, title, key hint, gap, rows and footer. With 3 targets
-            // that is 24 + 28 + 22 + 6 + 90 + 30 = 200 px; with 15 targets the rows stop at 12
-            // (360 px) and 14 px more make 484 px.
-            float height = Pad * 2f + 28f + 22f + 6f + listH + 30f;
+            // Sums top and bottom padding, title, key hint, gap, rows, bottom hint and footer. With
+            // 3 targets that is 24 + 28 + 22 + 6 + 90 + 24 + 30 = 224 px; with 15 targets the rows
+            // stop at 12 (360 px) and 14 px more make 508 px.
+            float height = Pad * 2f + 28f + 22f + 6f + listH + 24f + 30f;
             if (count > MaxVisibleRows)
                 height += 14f;
 
@@ -49,12 +54,8 @@ namespace ReviveOthersFix
             GUI.Box(new Rect(x, y, Width, height), GUIContent.none);
             GUI.color = Color.white;
 
-            var bg = new Texture2D(1, 1);
-            bg.SetPixel(0, 0, new Color(0.06f, 0.06f, 0.12f, 0.96f));
-            bg.Apply();
-            var border = new Texture2D(1, 1);
-            border.SetPixel(0, 0, new Color(0.78f, 0.56f, 0.18f, 1f));
-            border.Apply();
+            var bg = Solid(ref _bg, new Color(0.06f, 0.06f, 0.12f, 0.96f));
+            var border = Solid(ref _border, new Color(0.78f, 0.56f, 0.18f, 1f));
 
             GUI.DrawTexture(new Rect(x - 2f, y - 2f, Width + 4f, height + 4f), border);
             GUI.DrawTexture(new Rect(x, y, Width, height), bg);
@@ -92,9 +93,7 @@ namespace ReviveOthersFix
 
                     var row = new Rect(cx, cy, Width - Pad * 2f, RowHeight - 2f);
 
-                    var bgner = new Texture2D(1, 1);
-                    bgner.SetPixel(0, 0, new Color(0.09f, 0.09f, 0.16f, 0.6f));
-                    bgner.Apply();
+                    var bgner = Solid(ref _rowBg, new Color(0.09f, 0.09f, 0.16f, 0.6f));
                     GUI.DrawTexture(row, bgner);
 
                     // The number is the index into targets plus one, not the visible position, so
@@ -116,9 +115,7 @@ namespace ReviveOthersFix
             var allText = count > 0 ? "一键复活全部  〔0〕" : "（没有需要复活的队友）";
             var allRect = new Rect(cx, y + height - Pad - 30f, Width - Pad * 2f, 30f);
             var allStyle = any ? _rowOn : _rowOff;
-            var allBg = new Texture2D(1, 1);
-            allBg.SetPixel(0, 0, new Color(0.15f, 0.5f, 0.2f, 0.35f));
-            allBg.Apply();
+            var allBg = Solid(ref _allBg, new Color(0.15f, 0.5f, 0.2f, 0.35f));
             GUI.DrawTexture(allRect, allBg);
             GUI.Label(new Rect(allRect.x + 8f, allRect.y + 6f, allRect.width - 16f, 24f),
                       allText, allStyle);
@@ -135,6 +132,21 @@ namespace ReviveOthersFix
                 if (ReviveLogic.CanRevive(targets[i], out _))
                     return true;
             return false;
+        }
+
+        /// <summary>
+        /// Makes the one-pixel texture of this color on the first draw and reuses it afterwards, so
+        /// drawing allocates no new texture.
+        /// </summary>
+        private static Texture2D Solid(ref Texture2D texture, Color color)
+        {
+            if (texture == null)
+            {
+                texture = new Texture2D(1, 1);
+                texture.SetPixel(0, 0, color);
+                texture.Apply();
+            }
+            return texture;
         }
 
         internal static void DrawCenteredHint(string text, bool isError)
