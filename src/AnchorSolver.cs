@@ -107,14 +107,14 @@ namespace ReviveOthersFix
             {
                 bool groundRequired = requireGround[pass];
 
-                // Eight tries per pass: ring 0 is the preferred direction itself, ring 2 is 90°
-                // from it and ring 7 is 315°. Ground is required only in the first pass, so a
+                // Eight tries per pass: turn 0 is the preferred direction itself, turn 2 is 90°
+                // from it and turn 7 is 315°. Ground is required only in the first pass, so a
                 // clear spot without ground below is taken only when no clear spot with ground
                 // exists.
-                for (int ring = 0; ring < 8; ring++)
+                for (int turn = 0; turn < 8; turn++)
                 {
                     Vector3 direction =
-                        Quaternion.AngleAxis(AngleStep * ring, Vector3.up) * preferred;
+                        Quaternion.AngleAxis(AngleStep * turn, Vector3.up) * preferred;
 
                     Vector3 candidate = anchorPosition + direction * offset;
 
@@ -152,10 +152,10 @@ namespace ReviveOthersFix
         private static Vector3 PreferredDirection(
             Character mover, Character anchor, Vector3 anchorPosition)
         {
-            Vector3 self = mover.GetSpectatePosition() - anchorPosition;
-            self.y = 0f;
-            if (self.sqrMagnitude > 0.0001f)
-                return self.normalized;
+            Vector3 toMover = mover.GetSpectatePosition() - anchorPosition;
+            toMover.y = 0f;
+            if (toMover.sqrMagnitude > 0.0001f)
+                return toMover.normalized;
 
             if (anchor.data != null)
             {

@@ -93,8 +93,8 @@ namespace ReviveOthersFix
 
                     var row = new Rect(cx, cy, Width - Pad * 2f, RowHeight - 2f);
 
-                    var bgner = Solid(ref _rowBg, new Color(0.09f, 0.09f, 0.16f, 0.6f));
-                    GUI.DrawTexture(row, bgner);
+                    var rowBg = Solid(ref _rowBg, new Color(0.09f, 0.09f, 0.16f, 0.6f));
+                    GUI.DrawTexture(row, rowBg);
 
                     // The number is the index into targets plus one, not the visible position, so
                     // it stays tied to the same character while the list scrolls.

@@ -169,14 +169,14 @@ internal static class TargetCollector
             }
 
             // photonView / IsGhost 可能会因为角色正在被 destroy 而抛异常，降级处理。
-            string go;
+            string ghost;
             // Each risky read has its own try, so one failure shows as ? instead of losing the
             // whole summary line.
-            try { go = c.IsGhost ? "Y" : "N"; } catch { go = "?"; }
+            try { ghost = c.IsGhost ? "Y" : "N"; } catch { ghost = "?"; }
             string owner;
             try { owner = c.photonView?.Owner != null ? "Y" : "N"; } catch { owner = "?"; }
             return $"{name} dead={d.dead} fpo={d.fullyPassedOut} po={d.passedOut} " +
-                   $"ctl={c.IsPlayerControlled} ghost={go} owner={owner}";
+                   $"ctl={c.IsPlayerControlled} ghost={ghost} owner={owner}";
         }
         catch (Exception ex)
         {
