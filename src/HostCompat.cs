@@ -4,7 +4,6 @@
  * body every frame while the patch stays in place.
  */
 using System;
-using System.Reflection;
 using HarmonyLib;
 
 namespace ReviveOthersFix
@@ -44,7 +43,7 @@ namespace ReviveOthersFix
                     return;
                 }
 
-                harmony.Patch((MethodBase)target,
+                harmony.Patch(target,
                     prefix: new HarmonyMethod(prefix));
 
                 Plugin.Log?.LogInfo("[compat] 已强制接管原版 Self Resurrection（其 Update 已停用）");

@@ -97,7 +97,7 @@ internal static partial class ReviveMenu
             // matches the rows drawn below it.
             int revivableCount = CountRevivable(snapshot);
             // 一键全复活，放在最顶端，不用滚动就能找到。
-            if (GUILayout.Button($"<b>[0]</b>  <color=#9fe8a8>复活全部</color>" + $"  <size=11><color=#c8c8c8>（{revivableCount} 人）</color></size>", Style(14), GUILayout.Height(32f)))
+            if (GUILayout.Button($"<b>[0]</b>  <color=#9fe8a8>复活全部</color>  <size=11><color=#c8c8c8>（{revivableCount} 人）</color></size>", Style(14), GUILayout.Height(32f)))
             {
                 Plugin.DoReviveAll();
                 // No row buttons are drawn on the pass where revive-all was clicked. The menu is

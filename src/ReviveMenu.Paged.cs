@@ -106,12 +106,11 @@ namespace ReviveOthersFix
             }
 
             // 菜单底部一键批量按钮，绑定数字键 0。
-            string reason;
             // Uses the bright style when at least one target passes CanRevive. An empty list
             // passes null, which CanRevive rejects; HasAny also finds nothing, so the footer stays
             // dim.
             bool any = ReviveLogic.CanRevive(
-                count > 0 ? targets[0] : null, out reason) || HasAny(targets);
+                count > 0 ? targets[0] : null, out _) || HasAny(targets);
             var allText = count > 0 ? "一键复活全部  〔0〕" : "（没有需要复活的队友）";
             var allRect = new Rect(cx, y + height - Pad - 30f, Width - Pad * 2f, 30f);
             var allStyle = any ? _rowOn : _rowOff;
