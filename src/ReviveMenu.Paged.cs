@@ -1,6 +1,6 @@
 /*
- * Draws the revive menu and the short hint line with Unity's immediate-mode GUI; Plugin.OnGUI
- * calls both on every GUI event while they are shown. Draw lays out a centered panel whose height
+ * Draws a paged revive menu and a short centered hint line with Unity's immediate-mode GUI, beside
+ * the layout menu that Plugin.OnGUI draws. DrawPaged lays out a centered panel whose height
  * follows the row count. It shows at most twelve rows, starting from a row derived from the scroll
  * offset, and adds a footer for the revive-all action. Row labels number characters by their index
  * in the shared list, which is the same index the selection keys use.
